@@ -504,6 +504,13 @@ namespace SprFileTypePlugin
                 byteArray = stream.ToArray();
             }
 
+            // A biClrUsed of 0 means the full table for the bit depth; store the number of entries
+            // the file really holds, which is what CreatePalette reads.
+            if (BitConverter.ToInt32(byteArray, 46) == 0)
+            {
+                BitConverter.GetBytes((BitConverter.ToInt32(byteArray, 10) - 54) / 4).CopyTo(byteArray, 46);
+            }
+
             return byteArray;
         }
 
@@ -554,7 +561,7 @@ namespace SprFileTypePlugin
         private static byte[] CreateBestColors(byte[] pal, byte[] colors, byte[] defPal, byte maxIndex, bool useMask, bool[] mask)
         {
             byte[] corresponds = new byte[colors.Length];
-            byte[] visited = new byte[colors.Length];
+            byte[] visited = new byte[pal.Length / 3];
 
             int iter_local = 0;
             int corr_iter = 0;
