@@ -78,6 +78,9 @@ namespace SprFileTypePlugin
                 chkCommonPellate.Checked = t.bCommonPellate;
                 chkFullPellate.Checked = t.bFullPellate;
                 chkOnlyActiveLayers.Checked = t.bOnlyActiveLayers;
+                numPallateIndex.Value = t.uiPallateIndex + 1;
+                trbTransparent.Value = t.btTransparent;
+                trbDisher.Value = t.btDisher;
 
                 bUpdatingToken = false;
             }
