@@ -87,6 +87,7 @@ namespace PcxFileTypePlugin.Quantize
             // of margin on each side.
             int[] errorThisRow = new int[(width + 2) * 3];
             int[] errorNextRow = new int[(width + 2) * 3];
+            int[] error = new int[3];
 
             BitmapData outputData = output.LockBits(bounds, ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
             try
@@ -113,7 +114,9 @@ namespace PcxFileTypePlugin.Quantize
                         Color chosen = opaqueColors[found];
                         *destination = (byte)opaqueIndices[found];
 
-                        int[] error = { r - chosen.R, g - chosen.G, b - chosen.B };
+                        error[0] = r - chosen.R;
+                        error[1] = g - chosen.G;
+                        error[2] = b - chosen.B;
                         for (int c = 0; c < 3; c++)
                         {
                             // Floyd-Steinberg weights in sixteenths, scaled by DitherLevel / 8.
