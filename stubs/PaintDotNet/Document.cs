@@ -12,18 +12,15 @@ namespace PaintDotNet
         {
             Width = width;
             Height = height;
-            Layers = new List<Layer>();
         }
 
-        public int Width { get; private set; }
+        public int Width { get; }
 
-        public int Height { get; private set; }
+        public int Height { get; }
 
-        public List<Layer> Layers { get; private set; }
+        public List<Layer> Layers { get; } = new List<Layer>();
 
-        /// <summary>
-        /// Flattens the visible layers, bottom first, onto the args' surface.
-        /// </summary>
+        // Flattens the visible layers, bottom first, onto the args' surface.
         public void Render(RenderArgs args, bool clearBackground)
         {
             if (clearBackground)
@@ -43,14 +40,9 @@ namespace PaintDotNet
 
     public abstract class Layer
     {
-        protected Layer()
-        {
-            Visible = true;
-        }
-
         public string Name { get; set; }
 
-        public bool Visible { get; set; }
+        public bool Visible { get; set; } = true;
 
         public abstract void Render(RenderArgs args, Rectangle roi);
 
@@ -67,11 +59,9 @@ namespace PaintDotNet
             Surface = new Surface(width, height);
         }
 
-        public Surface Surface { get; private set; }
+        public Surface Surface { get; }
 
-        /// <summary>
-        /// Blends this layer over the args' surface inside roi with normal (straight) alpha.
-        /// </summary>
+        // Blends this layer over the args' surface inside roi with normal (straight) alpha.
         public override void Render(RenderArgs args, Rectangle roi)
         {
             Surface target = args.Surface;
@@ -84,22 +74,16 @@ namespace PaintDotNet
                 {
                     ColorBgra src = Surface[x, y];
                     ColorBgra dst = target[x, y];
-                    // Both alphas scaled to 255 * 255.
+                    // Both weights scaled to 255 * 255.
                     int srcWeight = src.A * 255;
                     int dstWeight = dst.A * (255 - src.A);
-                    int total = srcWeight + dstWeight;
-                    if (total == 0)
-                    {
-                        target[x, y] = new ColorBgra();
-                        continue;
-                    }
-
+                    int total = Math.Max(srcWeight + dstWeight, 1);
                     target[x, y] = new ColorBgra
                     {
                         B = (byte)((src.B * srcWeight + dst.B * dstWeight) / total),
                         G = (byte)((src.G * srcWeight + dst.G * dstWeight) / total),
                         R = (byte)((src.R * srcWeight + dst.R * dstWeight) / total),
-                        A = (byte)((total + 127) / 255)
+                        A = (byte)((srcWeight + dstWeight + 127) / 255)
                     };
                 }
             }
@@ -113,7 +97,7 @@ namespace PaintDotNet
             Surface = surface;
         }
 
-        public Surface Surface { get; private set; }
+        public Surface Surface { get; }
 
         public void Dispose()
         {

@@ -8,7 +8,6 @@ namespace PaintDotNet
     [Flags]
     public enum FileTypeFlags
     {
-        None = 0,
         SupportsLoading = 1,
         SupportsSaving = 2,
         SavesWithProgress = 4
@@ -20,14 +19,14 @@ namespace PaintDotNet
         {
             Name = name;
             Flags = flags;
-            Extensions = (string[])extensions.Clone();
+            Extensions = extensions;
         }
 
-        public string Name { get; private set; }
+        public string Name { get; }
 
-        public FileTypeFlags Flags { get; private set; }
+        public FileTypeFlags Flags { get; }
 
-        public string[] Extensions { get; private set; }
+        public string[] Extensions { get; }
 
         public abstract SaveConfigWidget CreateSaveConfigWidget();
 
@@ -107,7 +106,7 @@ namespace PaintDotNet
             Percent = percent;
         }
 
-        public double Percent { get; private set; }
+        public double Percent { get; }
     }
 }
 

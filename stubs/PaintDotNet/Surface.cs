@@ -7,34 +7,25 @@ using System.Runtime.InteropServices;
 
 namespace PaintDotNet
 {
-    /// <summary>
-    /// A pixel laid out B, G, R, A in memory, as in a 32-bit ARGB bitmap row.
-    /// </summary>
+    // A pixel laid out B, G, R, A in memory, as in a 32-bit ARGB bitmap row.
     [StructLayout(LayoutKind.Sequential)]
     public struct ColorBgra
     {
-        public byte B;
-        public byte G;
-        public byte R;
-        public byte A;
+        public byte B, G, R, A;
 
         public uint Bgra
         {
             get { return (uint)(B | (G << 8) | (R << 16) | (A << 24)); }
         }
 
-        /// <summary>
-        /// Luma with the weights 0.299 R, 0.587 G, 0.114 B.
-        /// </summary>
+        // Luma with the weights 0.299 R, 0.587 G, 0.114 B.
         public byte GetIntensityByte()
         {
             return (byte)((7471 * B + 38470 * G + 19595 * R) >> 16);
         }
     }
 
-    /// <summary>
-    /// Pixels in pinned memory, rows top down, so that bitmaps can alias them.
-    /// </summary>
+    // Pixels in pinned memory, rows top down, so that bitmaps can alias them.
     public class Surface : IDisposable
     {
         private readonly ColorBgra[] pixels;
@@ -48,9 +39,9 @@ namespace PaintDotNet
             handle = GCHandle.Alloc(pixels, GCHandleType.Pinned);
         }
 
-        public int Width { get; private set; }
+        public int Width { get; }
 
-        public int Height { get; private set; }
+        public int Height { get; }
 
         public Rectangle Bounds
         {
@@ -68,9 +59,7 @@ namespace PaintDotNet
             Array.Clear(pixels, 0, pixels.Length);
         }
 
-        /// <summary>
-        /// A bitmap over this surface's own memory: what is written through it reaches the pixels.
-        /// </summary>
+        // A bitmap over this surface's own memory: what is written through it reaches the pixels.
         public Bitmap CreateAliasedBitmap(Rectangle bounds, bool alpha)
         {
             IntPtr scan0 = handle.AddrOfPinnedObject() + (bounds.Y * Width + bounds.X) * 4;
