@@ -9,24 +9,20 @@ using SprFileTypePlugin;
 
 namespace SprHost
 {
-    /// <summary>
-    /// Does the host editor's part for the sprite file type: finds it through the factory, opens a
-    /// sprite into layer pictures, and saves pictures as a sprite through the save dialog.
-    /// </summary>
+    // Does the host editor's part: finds the sprite file type through the factory, opens a sprite
+    // into layer pictures, and saves pictures as a sprite through the save dialog.
     internal static class Program
     {
         private static int Main(string[] args)
         {
             if (args.Length < 3 || (args[0] != "open" && args[0] != "save"))
             {
-                Console.Error.WriteLine("usage: SprHost open <in.spr> <folder>");
-                Console.Error.WriteLine("       SprHost save <out.spr> <layer.png>...");
+                Console.Error.WriteLine("usage: SprHost open <in.spr> <folder> | save <out.spr> <layer.png>...");
                 return 2;
             }
 
             FileType fileType = new SPRFileTypes().GetFileTypeInstances().First(t => t.Extensions.Contains(".spr"));
             Console.WriteLine(fileType.Name);
-
             return args[0] == "open" ? Open(fileType, args[1], args[2]) : Save(fileType, args[1], args.Skip(2).ToArray());
         }
 
@@ -50,12 +46,9 @@ namespace SprHost
             Directory.CreateDirectory(folder);
             for (int i = 0; i < document.Layers.Count; i++)
             {
-                BitmapLayer layer = (BitmapLayer)document.Layers[i];
-                Console.WriteLine(layer.Name);
-                using (Bitmap picture = layer.Surface.CreateAliasedBitmap(layer.Surface.Bounds, true))
-                {
-                    picture.Save(Path.Combine(folder, (i + 1) + ".png"), ImageFormat.Png);
-                }
+                Surface surface = ((BitmapLayer)document.Layers[i]).Surface;
+                Console.WriteLine(document.Layers[i].Name);
+                surface.CreateAliasedBitmap(surface.Bounds, true).Save(Path.Combine(folder, (i + 1) + ".png"), ImageFormat.Png);
             }
             return 0;
         }
@@ -65,64 +58,45 @@ namespace SprHost
             Document document = null;
             foreach (string picturePath in pictures)
             {
-                using (Bitmap picture = new Bitmap(picturePath))
+                Bitmap picture = new Bitmap(picturePath);
+                document = document ?? new Document(picture.Width, picture.Height);
+                BitmapLayer layer = Layer.CreateBackgroundLayer(document.Width, document.Height);
+                layer.Name = Path.GetFileNameWithoutExtension(picturePath);
+                for (int y = 0; y < Math.Min(picture.Height, document.Height); y++)
                 {
-                    if (document == null)
+                    for (int x = 0; x < Math.Min(picture.Width, document.Width); x++)
                     {
-                        document = new Document(picture.Width, picture.Height);
+                        Color c = picture.GetPixel(x, y);
+                        layer.Surface[x, y] = new ColorBgra { B = c.B, G = c.G, R = c.R, A = c.A };
                     }
-
-                    BitmapLayer layer = Layer.CreateBackgroundLayer(document.Width, document.Height);
-                    layer.Name = Path.GetFileNameWithoutExtension(picturePath);
-                    for (int y = 0; y < Math.Min(picture.Height, document.Height); y++)
-                    {
-                        for (int x = 0; x < Math.Min(picture.Width, document.Width); x++)
-                        {
-                            Color c = picture.GetPixel(x, y);
-                            layer.Surface[x, y] = new ColorBgra { B = c.B, G = c.G, R = c.R, A = c.A };
-                        }
-                    }
-                    document.Layers.Add(layer);
                 }
+                document.Layers.Add(layer);
             }
 
             SaveConfigWidget widget = fileType.CreateSaveConfigWidget();
             widget.Token = fileType.CreateDefaultSaveConfigToken();
-            if (ShowDialog(widget) != DialogResult.OK)
+            Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(10, widget.Bottom + 8) };
+            Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Location = new Point(ok.Right + 10, ok.Top) };
+            Form dialog = new Form
             {
-                Console.WriteLine("cancelled");
+                Text = "Save Configuration",
+                ClientSize = new Size(widget.Width, ok.Bottom + 8),
+                AcceptButton = ok,
+                CancelButton = cancel
+            };
+            dialog.Controls.AddRange(new Control[] { widget, ok, cancel });
+            if (dialog.ShowDialog() != DialogResult.OK)
+            {
                 return 1;
             }
 
             using (FileStream output = File.Create(path))
-            using (Surface scratch = new Surface(document.Width, document.Height))
             {
-                fileType.Save(document, output, widget.Token, scratch,
+                fileType.Save(document, output, widget.Token, new Surface(document.Width, document.Height),
                     (sender, e) => Console.WriteLine("{0:0}%", e.Percent));
             }
             Console.WriteLine("saved {0}", path);
             return 0;
-        }
-
-        private static DialogResult ShowDialog(SaveConfigWidget widget)
-        {
-            using (Form dialog = new Form())
-            {
-                Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
-                Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
-                widget.Location = new Point(0, 0);
-                ok.Location = new Point(10, widget.Bottom + 8);
-                cancel.Location = new Point(ok.Right + 10, ok.Top);
-
-                dialog.Text = "Save Configuration";
-                dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
-                dialog.StartPosition = FormStartPosition.CenterScreen;
-                dialog.ClientSize = new Size(widget.Width, ok.Bottom + 8);
-                dialog.Controls.AddRange(new Control[] { widget, ok, cancel });
-                dialog.AcceptButton = ok;
-                dialog.CancelButton = cancel;
-                return dialog.ShowDialog();
-            }
         }
     }
 }
