@@ -33,10 +33,10 @@ namespace SprFileTypePlugin.Tests
             Assert.Equal(4, document.Width);
             Assert.Equal(3, document.Height);
             Assert.Equal(new[] { "Frame 1.1", "Frame 2.1", "Frame 3.1", "Frame 3.2" }, document.Layers.Select(l => l.Name));
-            Assert.Equal(new[] { Red.Bgra, Green.Bgra, Blue.Bgra, White.Bgra }, Pixels(SurfaceOf(document, 0)).Where(p => p != 0));
-            Assert.All(Pixels(SurfaceOf(document, 1)), p => Assert.Equal(Green.Bgra, p));
-            Assert.Equal(9, Pixels(SurfaceOf(document, 2)).Count(p => p == Blue.Bgra));
-            Assert.Equal(new[] { White.Bgra }, Pixels(SurfaceOf(document, 3)).Where(p => p != 0));
+            Assert.Equal(new[] { Red.Bgra, Green.Bgra, Blue.Bgra, White.Bgra }, Pixels(document, 0).Where(p => p != 0));
+            Assert.All(Pixels(document, 1), p => Assert.Equal(Green.Bgra, p));
+            Assert.Equal(9, Pixels(document, 2).Count(p => p == Blue.Bgra));
+            Assert.Equal(new[] { White.Bgra }, Pixels(document, 3).Where(p => p != 0));
         }
 
         [Theory]
@@ -48,7 +48,7 @@ namespace SprFileTypePlugin.Tests
         {
             Document document = Load(Sprite(format, Single(4, 1, 0, 1, 2, 3)));
 
-            Assert.Equal(new[] { red, green, blue, white }, Pixels(SurfaceOf(document, 0)).Select(p => (byte)(p >> 24)));
+            Assert.Equal(new[] { red, green, blue, white }, Pixels(document, 0).Select(p => (byte)(p >> 24)));
         }
 
         [Fact]
@@ -80,40 +80,27 @@ namespace SprFileTypePlugin.Tests
 
             Assert.Equal(3, BitConverter.ToInt16(sprite, 40));
             Assert.Single(document.Layers);
-            Assert.Equal(Enumerable.Range(0, 64).Select(i => (i < 32 ? Blue : i % 8 < 4 ? Red : Green).Bgra), Pixels(SurfaceOf(document, 0)));
+            Assert.Equal(Enumerable.Range(0, 64).Select(i => (i < 32 ? Blue : i % 8 < 4 ? Red : Green).Bgra), Pixels(document, 0));
         }
 
         [Fact]
         public void SaveAlphaTestClearsPixelsAtOrBelowTheThreshold()
         {
-            ColorBgra faint = Rgb(0, 0, 255, 100);
-            ColorBgra strong = Rgb(0, 0, 255, 200);
-            BitmapLayer layer = Layer(4, 4, (x, y) => x == 0 ? Clear : y == 0 ? faint : y == 1 ? strong : White);
+            ColorBgra[] row = { Clear, Rgb(0, 0, 255, 100), Rgb(0, 0, 255, 200), White };
             SprSaveConfigToken token = DefaultToken();
             token.eTextureFormat = SprFile.TextureFormat.TextureFormatAlphaTest;
             token.btTransparent = 128;
 
-            Document document = Load(Save(Picture(layer), token));
+            Document document = Load(Save(Picture(Layer(4, 2, (x, y) => row[x])), token));
 
-            Surface surface = SurfaceOf(document, 0);
-            for (int y = 0; y < 4; y++)
-            {
-                for (int x = 0; x < 4; x++)
-                {
-                    bool clear = x == 0 || y == 0;
-                    Assert.Equal(clear ? 0 : 255, surface[x, y].A);
-                    if (!clear)
-                    {
-                        Assert.Equal((y == 1 ? Blue : White).Bgra, surface[x, y].Bgra);
-                    }
-                }
-            }
+            uint[] expected = { 0, 0, Blue.Bgra, White.Bgra };
+            Assert.Equal(expected.Concat(expected), Pixels(document, 0).Select(p => p >> 24 == 0 ? 0 : p));
         }
 
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void SaveAnimationGivesAFramePerLayer(bool commonPalette)
+        public void SaveAnimationGivesAFramePerShownLayer(bool commonPalette)
         {
             ColorBgra yellow = Rgb(255, 255, 0);
             Func<int, int, ColorBgra>[] pictures =
@@ -126,39 +113,24 @@ namespace SprFileTypePlugin.Tests
             token.bAnimateLayers = true;
             token.uiPallateIndex = 1;
             token.bCommonPellate = commonPalette;
+            token.bOnlyActiveLayers = true;
             var progress = new List<double>();
+            BitmapLayer hidden = Layer(8, 8, (x, y) => White);
+            hidden.Visible = false;
 
-            Document document = Load(Save(Picture(pictures.Select(p => Layer(8, 8, p)).ToArray()), token, progress));
+            Document document = Load(Save(Picture(pictures.Select(p => Layer(8, 8, p)).Concat(new[] { hidden }).ToArray()), token, progress));
 
             Assert.Equal(3, document.Layers.Count);
             for (int i = 0; i < 3; i++)
             {
-                Assert.Equal(Pixels(Layer(8, 8, pictures[i]).Surface), Pixels(SurfaceOf(document, i)));
+                Assert.Equal(Pixels(Layer(8, 8, pictures[i]).Surface), Pixels(document, i));
             }
             Assert.Equal(100, progress.Last());
         }
 
         [Fact]
-        public void SaveOnlyActiveLayersLeavesHiddenLayersOut()
-        {
-            BitmapLayer hidden = Layer(8, 8, (x, y) => Green);
-            hidden.Visible = false;
-            SprSaveConfigToken token = DefaultToken();
-            token.bAnimateLayers = true;
-            token.bOnlyActiveLayers = true;
-            token.bCommonPellate = true;
-
-            Document document = Load(Save(Picture(Layer(8, 8, (x, y) => Red), hidden, Layer(8, 8, (x, y) => Blue)), token));
-
-            Assert.Equal(2, document.Layers.Count);
-            Assert.All(Pixels(SurfaceOf(document, 0)), p => Assert.Equal(Red.Bgra, p));
-            Assert.All(Pixels(SurfaceOf(document, 1)), p => Assert.Equal(Blue.Bgra, p));
-        }
-
-        [Fact]
         public void SaveRefusesAnUnknownTypeOrFormatBeforeWriting()
         {
-            Document picture = Picture(Layer(2, 2, (x, y) => Red));
             SprSaveConfigToken badType = DefaultToken();
             badType.eSpriteType = SprFile.SpriteType.SpriteTypeCount;
             SprSaveConfigToken badFormat = DefaultToken();
@@ -167,7 +139,7 @@ namespace SprFileTypePlugin.Tests
             foreach (SprSaveConfigToken token in new[] { badType, badFormat })
             {
                 var output = new MemoryStream();
-                Assert.Throws<ArgumentOutOfRangeException>(() => SpriteFileType.Save(picture, output, token, new Surface(2, 2), (s, e) => { }));
+                Assert.Throws<ArgumentOutOfRangeException>(() => SpriteFileType.Save(Picture(Layer(2, 2, (x, y) => Red)), output, token, null, null));
                 Assert.Equal(0, output.Length);
             }
         }

@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PaintDotNet;
-using SprFileTypePlugin;
 
 namespace SprFileTypePlugin.Tests
 {
-    /// <summary>
-    /// Sprites built from bytes, pictures built from pixels, and the file type as the host finds it.
-    /// </summary>
     internal static class TestData
     {
         public static readonly ColorBgra Red = Rgb(255, 0, 0);
@@ -28,30 +24,12 @@ namespace SprFileTypePlugin.Tests
             return new ColorBgra { R = r, G = g, B = b, A = a };
         }
 
-        /// <summary>
-        /// An IDSP sprite with a 1x1 header size and the palette red, green, blue, white.
-        /// </summary>
+        // An IDSP sprite with a 1x1 header size and the palette red, green, blue, white.
         public static byte[] Sprite(int format, params byte[][] frames)
         {
-            var stream = new MemoryStream();
-            var writer = new BinaryWriter(stream);
-            writer.Write(0x50534449);
-            writer.Write(2);
-            writer.Write(2);
-            writer.Write(format);
-            writer.Write(1.0f);
-            writer.Write(1);
-            writer.Write(1);
-            writer.Write(frames.Length);
-            writer.Write(0);
-            writer.Write(1);
-            writer.Write((ushort)4);
-            writer.Write(new byte[] { 255, 0, 0, 0, 255, 0, 0, 0, 255, 255, 255, 255 });
-            foreach (byte[] frame in frames)
-            {
-                writer.Write(frame);
-            }
-            return stream.ToArray();
+            var header = new[] { 0x50534449, 2, 2, format, 0x3F800000, 1, 1, frames.Length, 0, 1 };
+            return header.SelectMany(BitConverter.GetBytes).Concat(new byte[] { 4, 0, 255, 0, 0, 0, 255, 0, 0, 0, 255, 255, 255, 255 })
+                .Concat(frames.SelectMany(f => f)).ToArray();
         }
 
         public static byte[] Single(int width, int height, params byte[] indices)
@@ -61,11 +39,8 @@ namespace SprFileTypePlugin.Tests
 
         public static byte[] Group(params byte[][] frames)
         {
-            var bytes = new List<byte>(BitConverter.GetBytes(1));
-            bytes.AddRange(BitConverter.GetBytes(frames.Length));
-            bytes.AddRange(frames.SelectMany(f => BitConverter.GetBytes(0.1f)));
-            bytes.AddRange(frames.SelectMany(f => f));
-            return bytes.ToArray();
+            return new[] { 1, frames.Length }.SelectMany(BitConverter.GetBytes)
+                .Concat(frames.SelectMany(f => BitConverter.GetBytes(0.1f))).Concat(frames.SelectMany(f => f)).ToArray();
         }
 
         public static byte[] Frame(int width, int height, params byte[] indices)
@@ -76,12 +51,9 @@ namespace SprFileTypePlugin.Tests
         public static BitmapLayer Layer(int width, int height, Func<int, int, ColorBgra> pixel)
         {
             BitmapLayer layer = PaintDotNet.Layer.CreateBackgroundLayer(width, height);
-            for (int y = 0; y < height; y++)
+            for (int i = 0; i < width * height; i++)
             {
-                for (int x = 0; x < width; x++)
-                {
-                    layer.Surface[x, y] = pixel(x, y);
-                }
+                layer.Surface[i % width, i / width] = pixel(i % width, i / width);
             }
             return layer;
         }
@@ -101,16 +73,13 @@ namespace SprFileTypePlugin.Tests
         public static byte[] Save(Document document, SaveConfigToken token, List<double> progress = null)
         {
             var output = new MemoryStream();
-            using (var scratch = new Surface(document.Width, document.Height))
+            SpriteFileType.Save(document, output, token, new Surface(document.Width, document.Height), (s, e) =>
             {
-                SpriteFileType.Save(document, output, token, scratch, (s, e) =>
+                lock (output)
                 {
-                    lock (output)
-                    {
-                        progress?.Add(e.Percent);
-                    }
-                });
-            }
+                    progress?.Add(e.Percent);
+                }
+            });
             return output.ToArray();
         }
 
@@ -119,20 +88,14 @@ namespace SprFileTypePlugin.Tests
             return SpriteFileType.Load(new MemoryStream(sprite));
         }
 
-        public static Surface SurfaceOf(Document document, int layer)
+        public static uint[] Pixels(Document document, int layer)
         {
-            return ((BitmapLayer)document.Layers[layer]).Surface;
+            return Pixels(((BitmapLayer)document.Layers[layer]).Surface);
         }
 
-        public static IEnumerable<uint> Pixels(Surface surface)
+        public static uint[] Pixels(Surface surface)
         {
-            for (int y = 0; y < surface.Height; y++)
-            {
-                for (int x = 0; x < surface.Width; x++)
-                {
-                    yield return surface[x, y].Bgra;
-                }
-            }
+            return Enumerable.Range(0, surface.Width * surface.Height).Select(i => surface[i % surface.Width, i / surface.Width].Bgra).ToArray();
         }
     }
 }
