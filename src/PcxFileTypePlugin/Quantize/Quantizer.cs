@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -57,6 +58,8 @@ namespace PcxFileTypePlugin.Quantize
             // of margin on each side.
             int[] errorThisRow = new int[(width + 2) * 3];
             int[] errorNextRow = new int[(width + 2) * 3];
+            int[] wanted = new int[3];
+            int[] got = new int[3];
 
             BitmapData outputData = output.LockBits(bounds, ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
             for (int y = 0; y < height; y++)
@@ -73,16 +76,15 @@ namespace PcxFileTypePlugin.Quantize
                     }
 
                     int e = (x + 1) * 3;
-                    int[] wanted = { (*pixel).R + errorThisRow[e] / 16, (*pixel).G + errorThisRow[e + 1] / 16, (*pixel).B + errorThisRow[e + 2] / 16 };
-                    for (int c = 0; c < 3; c++)
-                    {
-                        wanted[c] = wanted[c] < 0 ? 0 : (wanted[c] > 255 ? 255 : wanted[c]);
-                    }
+                    wanted[0] = Clamp((*pixel).R + errorThisRow[e] / 16);
+                    wanted[1] = Clamp((*pixel).G + errorThisRow[e + 1] / 16);
+                    wanted[2] = Clamp((*pixel).B + errorThisRow[e + 2] / 16);
 
                     int index = opaqueIndices[table.FindClosestPaletteIndex(Color.FromArgb(wanted[0], wanted[1], wanted[2]))];
                     *destination = (byte)index;
-                    Color chosen = entries[index];
-                    int[] got = { chosen.R, chosen.G, chosen.B };
+                    got[0] = entries[index].R;
+                    got[1] = entries[index].G;
+                    got[2] = entries[index].B;
                     for (int c = 0; c < 3; c++)
                     {
                         // Floyd-Steinberg weights in sixteenths, scaled by DitherLevel / 8.
@@ -94,13 +96,20 @@ namespace PcxFileTypePlugin.Quantize
                     }
                 }
 
+                int[] swap = errorThisRow;
                 errorThisRow = errorNextRow;
-                errorNextRow = new int[(width + 2) * 3];
+                errorNextRow = swap;
+                Array.Clear(errorNextRow, 0, errorNextRow.Length);
             }
 
             output.UnlockBits(outputData);
             sourceBitmap.UnlockBits(sourceData);
             return output;
+        }
+
+        private static int Clamp(int value)
+        {
+            return value < 0 ? 0 : (value > 255 ? 255 : value);
         }
 
         protected unsafe virtual void InitialQuantizePixel(ColorBgra* pixel)
