@@ -155,7 +155,8 @@ namespace SprFileTypePlugin
                               
                 var bonusPallateIndex_def = precolors.Max();
 
-                int paletteSize = bonusPallateIndex_def + 1;
+                // Alpha-test clears the last entry, which must follow every opaque colour.
+                int paletteSize = bonusPallateIndex_def + (options.eTextureFormat == TextureFormat.TextureFormatAlphaTest && bonusPallateIndex_def < 255 ? 2 : 1);
                 if (token.bFullPellate && paletteSize < 256)
                 {
                     paletteSize = 256;
@@ -173,7 +174,7 @@ namespace SprFileTypePlugin
                             for (int j = 0; j < precolors.Length; j++)
                             {
                                 if (transMask[i][j])
-                                    precolors[j] = (byte)bonusPallateIndex_def;
+                                    precolors[j] = (byte)(paletteSize - 1);
                             }
                         }
 
@@ -197,7 +198,7 @@ namespace SprFileTypePlugin
                         var pal = CreatePalette(rawTemp, paletteSize_local);
                         var colors = CreateColors(rawTemp, maxWidth, maxHeight);
 
-                        var data = CreateBestColors(pal, colors, def, (byte)bonusPallateIndex_def,
+                        var data = CreateBestColors(pal, colors, def, (byte)bonusPallateIndex_def, (byte)(paletteSize - 1),
                             options.eTextureFormat == TextureFormat.TextureFormatAlphaTest, transMask[i]);
 
                         output.WriteInt32(0);
@@ -247,7 +248,7 @@ namespace SprFileTypePlugin
 
                     var bonusPallateIndex = colors.Max();
 
-                    int paletteSize = bonusPallateIndex + 1;
+                    int paletteSize = bonusPallateIndex + (options.eTextureFormat == TextureFormat.TextureFormatAlphaTest && bonusPallateIndex < 255 ? 2 : 1);
                     if (token.bFullPellate && paletteSize < 256)
                     {
                         paletteSize = 256;
@@ -266,7 +267,7 @@ namespace SprFileTypePlugin
                         for (int i = 0; i < colors.Length; i++)
                         {
                             if (transMask[i])
-                                colors[i] = (byte)bonusPallateIndex;
+                                colors[i] = (byte)(paletteSize - 1);
                         }
                     }
                     
@@ -558,7 +559,7 @@ namespace SprFileTypePlugin
             return colors;
         }
 
-        private static byte[] CreateBestColors(byte[] pal, byte[] colors, byte[] defPal, byte maxIndex, bool useMask, bool[] mask)
+        private static byte[] CreateBestColors(byte[] pal, byte[] colors, byte[] defPal, byte maxIndex, byte clearIndex, bool useMask, bool[] mask)
         {
             byte[] corresponds = new byte[colors.Length];
             byte[] visited = new byte[pal.Length / 3];
@@ -598,7 +599,7 @@ namespace SprFileTypePlugin
 
             for (int i = 0; i < corresponds.Length; i++)
             {
-                corresponds[i] = (useMask && mask[i]) ? maxIndex : visited[colors[i]];
+                corresponds[i] = (useMask && mask[i]) ? clearIndex : visited[colors[i]];
             }
 
             return corresponds;

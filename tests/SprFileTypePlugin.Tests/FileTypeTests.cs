@@ -83,18 +83,28 @@ namespace SprFileTypePlugin.Tests
             Assert.Equal(Enumerable.Range(0, 64).Select(i => (i < 32 ? Blue : i % 8 < 4 ? Red : Green).Bgra), Pixels(document, 0));
         }
 
-        [Fact]
-        public void SaveAlphaTestClearsPixelsAtOrBelowTheThreshold()
+        [Theory]
+        [InlineData(0, true, false)]
+        [InlineData(50, true, false)]
+        [InlineData(50, false, false)]
+        [InlineData(50, true, true)]
+        [InlineData(50, false, true)]
+        public void SaveAlphaTestClearsPixelsAtOrBelowTheThreshold(byte firstAlpha, bool fullPalette, bool animate)
         {
-            ColorBgra[] row = { Clear, Rgb(0, 0, 255, 100), Rgb(0, 0, 255, 200), White };
+            ColorBgra[] row = { Rgb(0, 0, 255, firstAlpha), Rgb(0, 0, 255, 100), Rgb(0, 0, 255, 200), White };
             SprSaveConfigToken token = DefaultToken();
             token.eTextureFormat = SprFile.TextureFormat.TextureFormatAlphaTest;
             token.btTransparent = 128;
+            token.bFullPellate = fullPalette;
+            token.bAnimateLayers = animate;
 
-            Document document = Load(Save(Picture(Layer(4, 2, (x, y) => row[x])), token));
+            Document document = Load(Save(Picture(new[] { Layer(4, 2, (x, y) => row[x]), Layer(4, 2, (x, y) => row[x]) }.Take(animate ? 2 : 1).ToArray()), token));
 
             uint[] expected = { 0, 0, Blue.Bgra, White.Bgra };
-            Assert.Equal(expected.Concat(expected), Pixels(document, 0).Select(p => p >> 24 == 0 ? 0 : p));
+            for (int i = 0; i < document.Layers.Count; i++)
+            {
+                Assert.Equal(expected.Concat(expected), Pixels(document, i).Select(p => p >> 24 == 0 ? 0 : p));
+            }
         }
 
         [Theory]
