@@ -106,9 +106,12 @@ namespace SprFileTypePlugin
                         quantizingBitmap.UnlockBits(data);
 
                         frames[i] = quantizer.Quantize(quantizingBitmap);   
-                                     
-                        callback(this, new ProgressEventArgs(((double)iterNum / (double)input.Layers.Count) * 100));
-                        iterNum++;
+
+                        lock (frames)
+                        {
+                            callback(this, new ProgressEventArgs(((double)iterNum / (double)layers.Count) * 100));
+                            iterNum++;
+                        }
                     }
                 });                             
 

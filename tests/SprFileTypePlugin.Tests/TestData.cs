@@ -73,13 +73,7 @@ namespace SprFileTypePlugin.Tests
         public static byte[] Save(Document document, SaveConfigToken token, List<double> progress = null)
         {
             var output = new MemoryStream();
-            SpriteFileType.Save(document, output, token, new Surface(document.Width, document.Height), (s, e) =>
-            {
-                lock (output)
-                {
-                    progress?.Add(e.Percent);
-                }
-            });
+            SpriteFileType.Save(document, output, token, new Surface(document.Width, document.Height), (s, e) => progress?.Add(e.Percent));
             return output.ToArray();
         }
 
