@@ -106,6 +106,7 @@ namespace SprFileTypePlugin
                         quantizingBitmap.UnlockBits(data);
 
                         frames[i] = quantizer.Quantize(quantizingBitmap);   
+                        quantizingBitmap.Dispose();
 
                         lock (frames)
                         {
@@ -130,8 +131,11 @@ namespace SprFileTypePlugin
                         g_whole.DrawImage(frames[i], new Point(i * maxWidth, 0));
                     }
 
-                    byte[] rawTemp_w = ImageToByte2(new OctreeQuantizer(255, 8) { DitherLevel = options.btDisher }.Quantize(us_whole));
+                    var quantized_w = new OctreeQuantizer(255, 8) { DitherLevel = options.btDisher }.Quantize(us_whole);
+                    byte[] rawTemp_w = ImageToByte2(quantized_w);
                     g_whole.Dispose();
+                    us_whole.Dispose();
+                    quantized_w.Dispose();
 
                     int paletteSize_w = BitConverter.ToInt32(rawTemp_w, 46);
                     if (paletteSize_w == 0 || paletteSize_w > 256)
@@ -213,6 +217,10 @@ namespace SprFileTypePlugin
                     }
                 }
 
+                foreach (var frame in frames)
+                {
+                    frame.Dispose();
+                }
                 callback(this, new ProgressEventArgs(100));
             }
             else
@@ -239,6 +247,8 @@ namespace SprFileTypePlugin
                     quantizingBitmap.UnlockBits(data);
                     var quantized = octreeQuantizer.Quantize(quantizingBitmap);
                     var rawTemp = ImageToByte2(quantized);
+                    quantizingBitmap.Dispose();
+                    quantized.Dispose();
 
                     int paletteSizeII = BitConverter.ToInt32(rawTemp, 46);
                     if (paletteSizeII == 0 || paletteSizeII > 256)
