@@ -581,7 +581,7 @@ namespace SprFileTypePlugin
             int corr_iter = 0;
             while (iter_local < pal.Length)
             {
-                int minDist = 1000000;
+                int minDist = int.MaxValue;
                 int defIter = 0;
                 int defCorr = 0;
                 while (defIter < (maxIndex + 1) * 3)

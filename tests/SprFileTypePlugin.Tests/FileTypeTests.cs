@@ -98,7 +98,8 @@ namespace SprFileTypePlugin.Tests
             token.bFullPellate = fullPalette;
             token.bAnimateLayers = animate;
 
-            Document document = Load(Save(Picture(new[] { Layer(4, 2, (x, y) => row[x]), Layer(4, 2, (x, y) => row[x]) }.Take(animate ? 2 : 1).ToArray()), token));
+            // Frame 2's green is nearest white.
+            Document document = Load(Save(Picture(new[] { Layer(4, 2, (x, y) => row[x]), Layer(4, 2, (x, y) => x == 3 ? Green : row[x]) }.Take(animate ? 2 : 1).ToArray()), token));
 
             uint[] expected = { 0, 0, Blue.Bgra, White.Bgra };
             for (int i = 0; i < document.Layers.Count; i++)
