@@ -419,7 +419,7 @@ namespace SprFileTypePlugin
             }
 
             long x_work = (long)(maxWidth / 2) + x;
-            long y_work = (long)(maxHeight / 2) + y;
+            long y_work = (long)(maxHeight / 2) - y;
 
             x_work = (x_work < 0) ? 0 : ((x_work > maxWidth - width) ? maxWidth - width : x_work);
             y_work = (y_work < 0) ? 0 : ((y_work > maxHeight - height) ? maxHeight - height : y_work);

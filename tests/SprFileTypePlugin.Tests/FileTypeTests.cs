@@ -34,6 +34,7 @@ namespace SprFileTypePlugin.Tests
             Assert.Equal(3, document.Height);
             Assert.Equal(new[] { "Frame 1.1", "Frame 2.1", "Frame 3.1", "Frame 3.2" }, document.Layers.Select(l => l.Name));
             Assert.Equal(new[] { Red.Bgra, Green.Bgra, Blue.Bgra, White.Bgra }, Pixels(document, 0).Where(p => p != 0));
+            Assert.Equal(Red.Bgra, Pixels(document, 0)[1]);
             Assert.All(Pixels(document, 1), p => Assert.Equal(Green.Bgra, p));
             Assert.Equal(9, Pixels(document, 2).Count(p => p == Blue.Bgra));
             Assert.Equal(new[] { White.Bgra }, Pixels(document, 3).Where(p => p != 0));
