@@ -22,7 +22,6 @@ namespace SprHost
             }
 
             FileType fileType = new SPRFileTypes().GetFileTypeInstances().First(t => t.Extensions.Contains(".spr"));
-            Console.WriteLine(fileType.Name);
             return args[0] == "open" ? Open(fileType, args[1], args[2]) : Save(fileType, args[1], args.Skip(2).ToArray());
         }
 

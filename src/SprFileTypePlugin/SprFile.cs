@@ -518,8 +518,7 @@ namespace SprFileTypePlugin
                 byteArray = stream.ToArray();
             }
 
-            // A biClrUsed of 0 means the full table for the bit depth; store the number of entries
-            // the file really holds, which is what CreatePalette reads.
+            // A biClrUsed of 0 means a full table; store the entry count that CreatePalette reads.
             if (BitConverter.ToInt32(byteArray, 46) == 0)
             {
                 BitConverter.GetBytes((BitConverter.ToInt32(byteArray, 10) - 54) / 4).CopyTo(byteArray, 46);

@@ -21,7 +21,6 @@ namespace SprFileTypePlugin.Tests
             return bitmap;
         }
 
-        // Each pixel's palette entry, row by row.
         private static Color[] Entries(Bitmap indexed)
         {
             var data = indexed.LockBits(new Rectangle(0, 0, indexed.Width, indexed.Height), ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);

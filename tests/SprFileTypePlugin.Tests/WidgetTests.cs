@@ -5,7 +5,7 @@ using static SprFileTypePlugin.Tests.TestData;
 
 namespace SprFileTypePlugin.Tests
 {
-    // The save widget as the host gets it from the file type; needs a display (xvfb-run).
+    // The save widget as the host gets it from the file type, on a display.
     public class WidgetTests
     {
         private readonly SaveConfigWidget widget = SpriteFileType.CreateSaveConfigWidget();

@@ -69,8 +69,7 @@ namespace PcxFileTypePlugin.Quantize
         {
             for (int level = _maxColorBits - 1; level >= 0 && _leafCount > _maxColors; level--)
             {
-                // Nodes of one level keep their counts while that level is folded, so the least
-                // used are folded first.
+                // The least used nodes of a level are folded first.
                 List<OctreeNode> nodes = _reducible[level];
                 nodes.Sort((a, b) => a.PixelCount.CompareTo(b.PixelCount));
                 for (int i = 0; i < nodes.Count && _leafCount > _maxColors; i++)
@@ -110,7 +109,7 @@ namespace PcxFileTypePlugin.Quantize
             return node;
         }
 
-        // Merges a node's children, all leaves by now, into the node itself.
+        // Merges a node's children, all leaves by now, into it.
         private void Fold(OctreeNode node)
         {
             foreach (OctreeNode child in node.Children.Where(c => c != null))

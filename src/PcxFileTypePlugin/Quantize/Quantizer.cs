@@ -6,8 +6,7 @@ using PaintDotNet;
 
 namespace PcxFileTypePlugin.Quantize
 {
-    // Turns a picture into an 8-bit indexed bitmap, with an optional first pass that lets the
-    // subclass learn the picture's colours and optional error-diffusion dithering.
+    // Turns a picture into an 8-bit indexed bitmap, optionally dithered.
     internal abstract class Quantizer
     {
         private bool _singlePass;
@@ -40,8 +39,7 @@ namespace PcxFileTypePlugin.Quantize
 
             output.Palette = GetPalette(output.Palette);
 
-            // Dithered colours are looked up among the entries that are not clear, so that an
-            // opaque pixel never gets a clear entry.
+            // Dithered colours are looked up among the opaque entries alone.
             Color[] entries = output.Palette.Entries;
             List<int> opaqueIndices = new List<int>();
             for (int i = 0; i < entries.Length; i++)
@@ -54,8 +52,7 @@ namespace PcxFileTypePlugin.Quantize
             PaletteTable table = new PaletteTable(opaqueIndices.ConvertAll(i => entries[i]).ToArray());
             bool dither = DitherLevel > 0 && opaqueIndices.Count > 0;
 
-            // The error carried to this row and the next, three channels a pixel, with one pixel
-            // of margin on each side.
+            // The error carried to this row and the next, with a pixel of margin on each side.
             int[] errorThisRow = new int[(width + 2) * 3];
             int[] errorNextRow = new int[(width + 2) * 3];
             int[] wanted = new int[3];
