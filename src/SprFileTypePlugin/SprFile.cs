@@ -123,18 +123,18 @@ namespace SprFileTypePlugin
 
                 if (token.bCommonPellate)
                 {
-                    var us_whole = new Bitmap(maxWidth * layers.Count, maxHeight);
-                    var g_whole = Graphics.FromImage(us_whole);
+                    var whole = new Bitmap(maxWidth * layers.Count, maxHeight);
+                    var g_whole = Graphics.FromImage(whole);
 
                     for (int i = 0; i < layers.Count; i++)
                     {
                         g_whole.DrawImage(frames[i], new Point(i * maxWidth, 0));
                     }
 
-                    var quantized_w = new OctreeQuantizer(255, 8) { DitherLevel = options.btDisher }.Quantize(us_whole);
-                    byte[] rawTemp_w = ImageToByte2(quantized_w);
+                    var quantized_w = new OctreeQuantizer(255, 8) { DitherLevel = options.btDisher }.Quantize(whole);
+                    byte[] rawTemp_w = ImageToBmpBytes(quantized_w);
                     g_whole.Dispose();
-                    us_whole.Dispose();
+                    whole.Dispose();
                     quantized_w.Dispose();
 
                     int paletteSize_w = BitConverter.ToInt32(rawTemp_w, 46);
@@ -148,7 +148,7 @@ namespace SprFileTypePlugin
                 }
                 else
                 {
-                    byte[] rawTemp_def = ImageToByte2(frames[id]);
+                    byte[] rawTemp_def = ImageToBmpBytes(frames[id]);
 
                     int paletteSize_def = BitConverter.ToInt32(rawTemp_def, 46);
                     if (paletteSize_def == 0 || paletteSize_def > 256)
@@ -160,10 +160,10 @@ namespace SprFileTypePlugin
                     precolors = CreateColors(rawTemp_def, maxWidth, maxHeight);
                 }                
                               
-                var bonusPallateIndex_def = precolors.Max();
+                var maxUsedIndex = precolors.Max();
 
                 // Alpha-test clears the last entry, which must follow every opaque colour.
-                int paletteSize = bonusPallateIndex_def + (options.eTextureFormat == TextureFormat.TextureFormatAlphaTest && bonusPallateIndex_def < 255 ? 2 : 1);
+                int paletteSize = maxUsedIndex + (options.eTextureFormat == TextureFormat.TextureFormatAlphaTest && maxUsedIndex < 255 ? 2 : 1);
                 if (token.bFullPellate && paletteSize < 256)
                 {
                     paletteSize = 256;
@@ -194,7 +194,7 @@ namespace SprFileTypePlugin
                     }
                     else
                     {
-                        var rawTemp = ImageToByte2(frames[i]);
+                        var rawTemp = ImageToBmpBytes(frames[i]);
 
                         int paletteSize_local = BitConverter.ToInt32(rawTemp, 46);
                         if (paletteSize_local == 0 || paletteSize_local > 256)
@@ -205,7 +205,7 @@ namespace SprFileTypePlugin
                         var pal = CreatePalette(rawTemp, paletteSize_local);
                         var colors = CreateColors(rawTemp, maxWidth, maxHeight);
 
-                        var data = CreateBestColors(pal, colors, def, (byte)bonusPallateIndex_def, (byte)(paletteSize - 1),
+                        var data = CreateBestColors(pal, colors, def, (byte)maxUsedIndex, (byte)(paletteSize - 1),
                             options.eTextureFormat == TextureFormat.TextureFormatAlphaTest, transMask[i]);
 
                         output.WriteInt32(0);
@@ -246,22 +246,22 @@ namespace SprFileTypePlugin
 
                     quantizingBitmap.UnlockBits(data);
                     var quantized = octreeQuantizer.Quantize(quantizingBitmap);
-                    var rawTemp = ImageToByte2(quantized);
+                    var rawTemp = ImageToBmpBytes(quantized);
                     quantizingBitmap.Dispose();
                     quantized.Dispose();
 
-                    int paletteSizeII = BitConverter.ToInt32(rawTemp, 46);
-                    if (paletteSizeII == 0 || paletteSizeII > 256)
+                    int paletteSize_raw = BitConverter.ToInt32(rawTemp, 46);
+                    if (paletteSize_raw == 0 || paletteSize_raw > 256)
                     {
                         throw new FormatException("Unsupported palette size");
                     }
 
-                    var palette = CreatePalette(rawTemp, paletteSizeII);
+                    var palette = CreatePalette(rawTemp, paletteSize_raw);
                     var colors = CreateColors(rawTemp, maxWidth, maxHeight);
 
-                    var bonusPallateIndex = colors.Max();
+                    var maxUsedIndex = colors.Max();
 
-                    int paletteSize = bonusPallateIndex + (options.eTextureFormat == TextureFormat.TextureFormatAlphaTest && bonusPallateIndex < 255 ? 2 : 1);
+                    int paletteSize = maxUsedIndex + (options.eTextureFormat == TextureFormat.TextureFormatAlphaTest && maxUsedIndex < 255 ? 2 : 1);
                     if (token.bFullPellate && paletteSize < 256)
                     {
                         paletteSize = 256;
@@ -410,11 +410,11 @@ namespace SprFileTypePlugin
             var surface = image.Surface;
 
             var clear = new ColorBgra { B = 0, G = 0, R = 0, A = 0 };
-            for (int tI = 0; tI < maxHeight; tI++)
+            for (int row = 0; row < maxHeight; row++)
             {
                 for (int i = 0; i < maxWidth; i++)
                 {
-                    surface[i, tI] = clear;
+                    surface[i, row] = clear;
                 }
             }
 
@@ -424,7 +424,7 @@ namespace SprFileTypePlugin
             x_work = (x_work < 0) ? 0 : ((x_work > maxWidth - width) ? maxWidth - width : x_work);
             y_work = (y_work < 0) ? 0 : ((y_work > maxHeight - height) ? maxHeight - height : y_work);
 
-            for (int tI = 0; tI < height; tI++)
+            for (int row = 0; row < height; row++)
             {
                 for (int i = 0; i < width; i++)
                 {
@@ -462,7 +462,7 @@ namespace SprFileTypePlugin
                             break;
                     }
 
-                    surface[i + (int)x_work, tI + (int)y_work] = color;
+                    surface[i + (int)x_work, row + (int)y_work] = color;
                 }
             }
 
@@ -506,7 +506,7 @@ namespace SprFileTypePlugin
             }
         }
 
-        private static byte[] ImageToByte2(Image img)
+        private static byte[] ImageToBmpBytes(Image img)
         {
             byte[] byteArray = new byte[0];
 
@@ -553,19 +553,19 @@ namespace SprFileTypePlugin
             byte[] colors = new byte[width * height];
 
             int colorOffset = BitConverter.ToInt32(raw, 10);
-            int offset = (int)(Math.Ceiling((double)width / 4) * 4);
+            int stride = (int)(Math.Ceiling((double)width / 4) * 4);
 
-            int it = 0;
-            int colorIt = 0;
-            while (it < height)
+            int row = 0;
+            int colorIndex = 0;
+            while (row < height)
             {
-                int colorOffset_int = colorOffset + (height - it - 1) * offset;
+                int rowOffset = colorOffset + (height - row - 1) * stride;
                 for (int i = 0; i < width; i++)
                 {
-                    colors[colorIt++] = raw[colorOffset_int + i];
+                    colors[colorIndex++] = raw[rowOffset + i];
                 }
 
-                it++;
+                row++;
             }
 
             return colors;
@@ -574,44 +574,44 @@ namespace SprFileTypePlugin
         private static byte[] CreateBestColors(byte[] pal, byte[] colors, byte[] defPal, byte maxIndex, byte clearIndex, bool useMask, bool[] mask)
         {
             byte[] corresponds = new byte[colors.Length];
-            byte[] visited = new byte[pal.Length / 3];
+            byte[] nearest = new byte[pal.Length / 3];
 
-            int iter_local = 0;
-            int corr_iter = 0;
-            while (iter_local < pal.Length)
+            int palOffset = 0;
+            int palIndex = 0;
+            while (palOffset < pal.Length)
             {
                 int minDist = int.MaxValue;
-                int defIter = 0;
-                int defCorr = 0;
-                while (defIter < (maxIndex + 1) * 3)
+                int defOffset = 0;
+                int defIndex = 0;
+                while (defOffset < (maxIndex + 1) * 3)
                 {
-                    int dist = (30 * (pal[iter_local] - defPal[defIter]) * (pal[iter_local] - defPal[defIter]) +
-                        59 * (pal[iter_local + 1] - defPal[defIter + 1]) * (pal[iter_local + 1] - defPal[defIter + 1]) +
-                        11 * (pal[iter_local + 2] - defPal[defIter + 2]) * (pal[iter_local + 2] - defPal[defIter + 2]));
+                    int dist = (30 * (pal[palOffset] - defPal[defOffset]) * (pal[palOffset] - defPal[defOffset]) +
+                        59 * (pal[palOffset + 1] - defPal[defOffset + 1]) * (pal[palOffset + 1] - defPal[defOffset + 1]) +
+                        11 * (pal[palOffset + 2] - defPal[defOffset + 2]) * (pal[palOffset + 2] - defPal[defOffset + 2]));
 
                     if (dist == 0)
                     {
-                        visited[corr_iter] = (byte)(defCorr);
+                        nearest[palIndex] = (byte)(defIndex);
                         break;
                     }
 
                     if (dist < minDist)
                     {
-                        visited[corr_iter] = (byte)(defCorr);
+                        nearest[palIndex] = (byte)(defIndex);
                         minDist = dist;
                     }
 
-                    defIter += 3;
-                    defCorr += 1;
+                    defOffset += 3;
+                    defIndex += 1;
                 }
 
-                iter_local += 3;
-                corr_iter += 1;
+                palOffset += 3;
+                palIndex += 1;
             }
 
             for (int i = 0; i < corresponds.Length; i++)
             {
-                corresponds[i] = (useMask && mask[i]) ? clearIndex : visited[colors[i]];
+                corresponds[i] = (useMask && mask[i]) ? clearIndex : nearest[colors[i]];
             }
 
             return corresponds;

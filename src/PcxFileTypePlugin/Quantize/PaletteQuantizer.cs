@@ -68,10 +68,10 @@ namespace PcxFileTypePlugin.Quantize
 
                     for (int j = 0; j < _colors.Length; ++j)
                     {
-                        Color palExpr = _colors[j];
-                        int dr = palExpr.R - r;
-                        int dg = palExpr.G - g;
-                        int db = palExpr.B - b;
+                        Color entry = _colors[j];
+                        int dr = entry.R - r;
+                        int dg = entry.G - g;
+                        int db = entry.B - b;
                         // The largest value is 3 * 255² = 195075, well inside int.
                         int distance = (dr * dr) + (dg * dg) + (db * db);
                         if (distance < closest)
