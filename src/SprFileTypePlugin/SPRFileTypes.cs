@@ -49,9 +49,7 @@ namespace SprFileTypePlugin
         protected override Document OnLoad(System.IO.Stream input)
         {
             var file = new SprFile();
-            var document = file.Load(input);
-
-            return document;
+            return file.Load(input);
         }
     }
 }

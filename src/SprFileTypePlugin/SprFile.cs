@@ -110,7 +110,7 @@ namespace SprFileTypePlugin
 
                         lock (frames)
                         {
-                            callback(this, new ProgressEventArgs(((double)iterNum / (double)layers.Count) * 100));
+                            callback(this, new ProgressEventArgs(((double)iterNum / layers.Count) * 100));
                             iterNum++;
                         }
                     }
@@ -205,7 +205,7 @@ namespace SprFileTypePlugin
                         var pal = CreatePalette(rawTemp, paletteSize_local);
                         var colors = CreateColors(rawTemp, maxWidth, maxHeight);
 
-                        var data = CreateBestColors(pal, colors, def, (byte)maxUsedIndex, (byte)(paletteSize - 1),
+                        var data = CreateBestColors(pal, colors, def, maxUsedIndex, (byte)(paletteSize - 1),
                             options.eTextureFormat == TextureFormat.TextureFormatAlphaTest, transMask[i]);
 
                         output.WriteInt32(0);
@@ -314,11 +314,11 @@ namespace SprFileTypePlugin
                 throw new FormatException("Invalid sprite dimensions");
             }
 
-            long count = (long)input.ReadUInt32();
+            long count = input.ReadUInt32();
 
             input.Position += 8;
 
-            int paletteSize = (int)input.ReadUInt16();
+            int paletteSize = input.ReadUInt16();
             var palette = new ColorBgra[paletteSize];
             for (int i = 0; i < paletteSize; i++)
             {
@@ -331,12 +331,12 @@ namespace SprFileTypePlugin
 
             for (int i = 0; i < count; i++)
             {
-                long frameType = (long)input.ReadUInt32();
+                long frameType = input.ReadUInt32();
 
                 long tempCount = 1;
                 if (frameType > 0)
                 {
-                    tempCount = (long)input.ReadUInt32();
+                    tempCount = input.ReadUInt32();
                     input.Seek(tempCount * 4, SeekOrigin.Current);
                 }
 
@@ -372,12 +372,12 @@ namespace SprFileTypePlugin
 
             for (int i = 0; i < count; i++)
             {
-                long frameType = (long)input.ReadUInt32();
+                long frameType = input.ReadUInt32();
 
                 long tempCount = 1;
                 if (frameType > 0)
                 {
-                    tempCount = (long)input.ReadUInt32();
+                    tempCount = input.ReadUInt32();
                     input.Seek(tempCount * 4, SeekOrigin.Current);
                 }
 
@@ -395,8 +395,8 @@ namespace SprFileTypePlugin
 
         private static BitmapLayer LoadFrame(Stream input, TextureFormat format, ColorBgra[] palette, int paletteSize, int maxWidth, int maxHeight)
         {
-            int x = (int)input.ReadInt32();
-            int y = (int)input.ReadInt32();
+            int x = input.ReadInt32();
+            int y = input.ReadInt32();
 
             int width = (int)input.ReadUInt32();
             int height = (int)input.ReadUInt32();
@@ -508,7 +508,7 @@ namespace SprFileTypePlugin
 
         private static byte[] ImageToBmpBytes(Image img)
         {
-            byte[] byteArray = new byte[0];
+            byte[] byteArray;
 
             using (MemoryStream stream = new MemoryStream())
             {
