@@ -371,8 +371,7 @@ namespace SprFileTypePlugin
             // sub-options depend on Animate Layers.
             if (sender == chkAnimateLayers) { numPallateIndex.Enabled = (chkAnimateLayers.Checked && !chkCommonPellate.Checked); chkCommonPellate.Enabled = chkAnimateLayers.Checked; chkOnlyActiveLayers.Enabled = chkAnimateLayers.Checked; }
             if (sender == chkCommonPellate) { numPallateIndex.Enabled = (chkAnimateLayers.Checked && !chkCommonPellate.Checked); }
-            // The transparency threshold is only used by the fourth format, "Alphatest".
-            if (sender == cboTextureFormat) { trbTransparent.Enabled = (cboTextureFormat.SelectedIndex == 3); }
+            if (sender == cboTextureFormat) { trbTransparent.Enabled = (cboTextureFormat.SelectedIndex == (int)SprFile.TextureFormat.TextureFormatAlphaTest); }
         }
     }
 }
