@@ -162,8 +162,7 @@ namespace SprFileTypePlugin
                               
                 var maxUsedIndex = precolors.Max();
 
-                // Alpha-test clears the last entry, which must follow every opaque colour.
-                int paletteSize = maxUsedIndex + (options.eTextureFormat == TextureFormat.TextureFormatAlphaTest && maxUsedIndex < 255 ? 2 : 1);
+                int paletteSize = UsedPaletteSize(maxUsedIndex, options.eTextureFormat);
                 if (token.bFullPellate && paletteSize < 256)
                 {
                     paletteSize = 256;
@@ -261,7 +260,7 @@ namespace SprFileTypePlugin
 
                     var maxUsedIndex = colors.Max();
 
-                    int paletteSize = maxUsedIndex + (options.eTextureFormat == TextureFormat.TextureFormatAlphaTest && maxUsedIndex < 255 ? 2 : 1);
+                    int paletteSize = UsedPaletteSize(maxUsedIndex, options.eTextureFormat);
                     if (token.bFullPellate && paletteSize < 256)
                     {
                         paletteSize = 256;
@@ -504,6 +503,12 @@ namespace SprFileTypePlugin
                     ptr += 4;
                 }
             }
+        }
+
+        // Alpha-test clears the last entry, which must follow every opaque colour.
+        private static int UsedPaletteSize(byte maxUsedIndex, TextureFormat format)
+        {
+            return maxUsedIndex + (format == TextureFormat.TextureFormatAlphaTest && maxUsedIndex < 255 ? 2 : 1);
         }
 
         private static byte[] ImageToBmpBytes(Image img)
